@@ -24,7 +24,7 @@ namespace AWS.Web.Repository
         private readonly IConfiguration _configuration;
         private readonly ILogger _logger;
         private readonly IAmazonDynamoDB _dynamoDBClient;
-        private readonly Table awsTable = null;
+        private readonly ITable awsTable = null;
 
         /// <summary>
         /// The table name comes from the "ContactTableName" configuration key, and every request in
@@ -38,6 +38,8 @@ namespace AWS.Web.Repository
             _logger = logger;
             _dynamoDBClient = amazonDynamoDB;
             _awsTableName = _configuration["ContactTableName"];
+            // SDK 4 leaves response collections null where this code expects empty ones.
+            AWSConfigs.InitializeCollections = true;
 
             // The table handle is loaded once per repository instance, and the document-model
             // paths reuse it.
@@ -199,7 +201,7 @@ namespace AWS.Web.Repository
             }
             else
             {
-                DocumentBatchWrite DataBatch = awsTable.CreateBatchWrite();
+                IDocumentBatchWrite DataBatch = awsTable.CreateBatchWrite();
 
                 foreach (ContactFormModel contactFormObj in contactForm)
                 {
@@ -349,7 +351,7 @@ namespace AWS.Web.Repository
                 filter.AddCondition("myInt", ScanOperator.LessThanOrEqual, 10);
                 filter.AddCondition("myInt", ScanOperator.Between, 1, 10);
 
-                Search contactSearch = awsTable.Scan(filter);
+                ISearch contactSearch = awsTable.Scan(filter);
 
                 List<Document> getDocuments = await contactSearch.GetRemainingAsync();
                 rqstFeedback.Status = "";
@@ -450,7 +452,7 @@ namespace AWS.Web.Repository
                     BackwardSearch = true,
                     IndexName = "idxFullName"
                 };
-                Search querySearch = awsTable.Query("", qryFilter);
+                ISearch querySearch = awsTable.Query("", qryFilter);
 
                 try
                 {
