@@ -183,8 +183,7 @@ namespace AWS.Web.Repository
                         writeRequests.Add(wrqst);
                     }
                     
-                    // All put requests go under the table name "Contact", not under _awsTableName.
-                    myData.Add("Contact", writeRequests);
+                    myData.Add(_awsTableName, writeRequests);
 
                     var request = new BatchWriteItemRequest
                     {
@@ -232,9 +231,6 @@ namespace AWS.Web.Repository
             bool useLowLevel = true;
             if (useLowLevel)
             {
-                // The table description is read once before paging, and its ItemCount is the stop
-                // limit used below.
-                var describeTable = await DescribeTableAsync(_awsTableName);
                 Stopwatch sw = new System.Diagnostics.Stopwatch();
                 sw.Restart();
 
@@ -320,13 +316,8 @@ namespace AWS.Web.Repository
 
                         //Continue to process the results if there is a LastEvaluatedKey set.
                         //This indicates that there are more records to data to process.
+                        // The last page gives an empty LastEvaluatedKey, which ends the loop.
                         lastKeyEvaluated = response.LastEvaluatedKey;
-                        // Stops once the collected count reaches the table's ItemCount from
-                        // DescribeTable, even if a LastEvaluatedKey came back.
-                        if (data.Count >= describeTable.Table.ItemCount)
-                        {
-                            lastKeyEvaluated = null;   //Break out of the loop -- All data processed
-                        }
                         // Stops as soon as the collected list holds more entries than distinct
                         // keys, meaning some key has been read twice.
                         if (data.Count > dataCount)
@@ -334,7 +325,7 @@ namespace AWS.Web.Repository
                             lastKeyEvaluated = null;
                         }
                     }
-                } while (lastKeyEvaluated != null);
+                } while (lastKeyEvaluated?.Count > 0);
 
                 rqstFeedback.Data = data.Select(x => x).Distinct();
                 sw.Stop();
@@ -457,6 +448,11 @@ namespace AWS.Web.Repository
                 try
                 {
                     var getDocuments = await querySearch.GetRemainingAsync();
+                    foreach (Document doc in getDocuments)
+                    {
+                        ContactFormModel rec = ConvertToContactFormModel(doc);
+                        data.Add(rec);
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -684,9 +680,6 @@ namespace AWS.Web.Repository
                 tblList.Add(table);
             }
 
-            string tname = Path.GetFileNameWithoutExtension(Path.GetTempFileName());
-            var responseTable = await CreateTable(tname, false);
-
             return tblList;
         }
 
@@ -714,7 +707,9 @@ namespace AWS.Web.Repository
                     switch (prop.PropertyType.Name.ToLower())
                     {
                         case "string":
-                            reslt.Add(propName, new AttributeValue { S = prop.GetValue(model).ToString() });
+                            // A null string adds no attribute, as on the nullable branch.
+                            if (aVal != null)
+                                reslt.Add(propName, new AttributeValue { S = prop.GetValue(model).ToString() });
                             break;
                         case "datetime":
                             // The "o" format is round-trip ISO 8601, which
