@@ -128,12 +128,13 @@ namespace AWS.Web.Repository
 
         /// <summary>
         /// Saves one item per call. A throttled item is not retried: the loop waits 100 ms and
-        /// moves on to the next contact. Other errors are logged and skipped, and the method still
-        /// returns true.
+        /// moves on to the next contact. Other errors are logged and skipped. The method returns
+        /// false if any contact was not saved.
         /// </summary>
         public async Task<bool> AddAsync(List<ContactFormModel> contactForm)
         {
             bool useBatchWriteItem = true;
+            bool result = true;
             foreach (ContactFormModel contactFormObj in contactForm)
             {
                 try
@@ -145,14 +146,16 @@ namespace AWS.Web.Repository
                     Console.WriteLine(ptee.Message);
                     //Wait a little and continue
                     await Task.Delay(100);
+                    result = false;
                 }
                 catch (Exception sysEx)
                 {
                     Console.WriteLine(sysEx.Message);
+                    result = false;
                 }
             }
 
-            return true;
+            return result;
         }
 
 
@@ -453,6 +456,7 @@ namespace AWS.Web.Repository
                         ContactFormModel rec = ConvertToContactFormModel(doc);
                         data.Add(rec);
                     }
+                    rqstFeedback.Success = true;
                 }
                 catch (Exception ex)
                 {
@@ -882,7 +886,7 @@ namespace AWS.Web.Repository
                             prop.SetValue(contactFormModel, Convert.ToInt64(attrVal.N));
                             break;
                         case "single":
-                            prop.SetValue(contactFormModel, Convert.ToDouble(attrVal.N));
+                            prop.SetValue(contactFormModel, Convert.ToSingle(attrVal.N));
                             break;
                         case "double":
                             prop.SetValue(contactFormModel, Convert.ToDouble(attrVal.N));
@@ -896,7 +900,7 @@ namespace AWS.Web.Repository
                                 prop.SetValue(contactFormModel, attrVal.S);
                                 break;
                             }
-                            if (prop.PropertyType.FullName.Contains("System.Boolean") && !string.IsNullOrEmpty(attrVal.N))
+                            if (prop.PropertyType.FullName.Contains("System.Boolean") && attrVal.BOOL != null)
                             {
                                 prop.SetValue(contactFormModel, attrVal.BOOL);
                                 break;
@@ -976,9 +980,8 @@ namespace AWS.Web.Repository
         }
 
         /// <summary>
-        /// Resends the request until DynamoDB reports no unprocessed items. If the very first call
-        /// throws, response stays null and the loop ends after logging. A later call that throws
-        /// leaves the previous response in place.
+        /// Resends the request until DynamoDB reports no unprocessed items. A call that throws is
+        /// logged and the exception passed on to the caller.
         /// </summary>
         async Task CallBatchWriteTillCompletion(BatchWriteItemRequest request)
         {
@@ -995,10 +998,12 @@ namespace AWS.Web.Repository
                 catch (AmazonDynamoDBException amznex) when (amznex.ErrorCode == "ValidationException")
                 {
                     Console.WriteLine(amznex.Message);
+                    throw;
                 }
                 catch (Exception ex)
                 {
                     Console.WriteLine(ex.Message);
+                    throw;
                 }
                 ++callCount;
 

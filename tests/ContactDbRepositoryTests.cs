@@ -66,6 +66,9 @@ namespace AWS.Web.Tests
 
             var names = (await repository.ScanAsync()).Data.Select(c => c.FullName).OrderBy(n => n);
             Assert.Equal(new[] { "Name 0", "Name 1", "Name 2" }, names);
+
+            // Over DynamoDB's 400 KB item limit, so the put fails.
+            Assert.False(await repository.AddAsync(Contacts(1, new string('x', 400 * 1024))));
         }
 
         [Fact]
@@ -77,6 +80,9 @@ namespace AWS.Web.Tests
 
             var keys = (await repository.ScanAsync()).Data.Select(c => c.Key).OrderBy(k => k);
             Assert.Equal(Contacts(30).Select(c => c.Key).OrderBy(k => k), keys);
+
+            // Over DynamoDB's 400 KB item limit, so the batch is refused.
+            await Assert.ThrowsAsync<AmazonDynamoDBException>(() => repository.BatchWriteAsync(Contacts(1, new string('x', 400 * 1024))));
         }
 
         [Fact]
