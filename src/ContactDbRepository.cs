@@ -234,7 +234,7 @@ namespace AWS.Web.Repository
             bool useLowLevel = true;
             if (useLowLevel)
             {
-                Stopwatch sw = new System.Diagnostics.Stopwatch();
+                Stopwatch sw = new Stopwatch();
                 sw.Restart();
 
                 List<ContactFormModel> data = new List<ContactFormModel>();
@@ -501,8 +501,8 @@ namespace AWS.Web.Repository
                 request.BillingMode = BillingMode.PROVISIONED;
                 request.ProvisionedThroughput = new ProvisionedThroughput
                 {
-                    ReadCapacityUnits = (long)rcu,
-                    WriteCapacityUnits = (long)wcu
+                    ReadCapacityUnits = rcu,
+                    WriteCapacityUnits = wcu
                 };
             }
             else
@@ -538,7 +538,7 @@ namespace AWS.Web.Repository
                 Console.WriteLine(rnfe.Message);
                 throw;
             }
-            catch (System.Exception sysex)
+            catch (Exception sysex)
             {
                 Console.WriteLine(sysex.Message);
                 throw;
@@ -563,8 +563,8 @@ namespace AWS.Web.Repository
                 request.BillingMode = BillingMode.PROVISIONED;
                 request.ProvisionedThroughput = new ProvisionedThroughput
                 {
-                    ReadCapacityUnits = (long)rcu,
-                    WriteCapacityUnits = (long)wcu
+                    ReadCapacityUnits = rcu,
+                    WriteCapacityUnits = wcu
                 };
             }
             else
@@ -590,7 +590,7 @@ namespace AWS.Web.Repository
                 bool is400Error = rnfe.StatusCode == System.Net.HttpStatusCode.BadRequest;
                 Console.WriteLine(rnfe.Message);
             }
-            catch (System.Exception sysex)
+            catch (Exception sysex)
             {
                 Console.WriteLine(sysex.Message);
                 throw;
@@ -632,7 +632,7 @@ namespace AWS.Web.Repository
                 // on this to detect that a table is gone.
                 Console.WriteLine(rnfe.Message);
             }
-            catch (System.Exception sysex)
+            catch (Exception sysex)
             {
                 Console.WriteLine(sysex.Message);
                 throw;
@@ -830,7 +830,7 @@ namespace AWS.Web.Repository
 
             // Every write stamps the current UTC time. Dictionary.Add throws if the model already
             // produced an attribute named "DateTimeUTC".
-            reslt.Add("DateTimeUTC", new AttributeValue { S = System.DateTime.UtcNow.ToString("o") });
+            reslt.Add("DateTimeUTC", new AttributeValue { S = DateTime.UtcNow.ToString("o") });
 
             return reslt;
         }
@@ -862,7 +862,7 @@ namespace AWS.Web.Repository
 
                 if (proplookup.ContainsKey(propName))
                 {
-                    System.Reflection.PropertyInfo prop = proplookup[propName];
+                    PropertyInfo prop = proplookup[propName];
 
                     switch (prop.PropertyType.Name.ToLower())
                     {
