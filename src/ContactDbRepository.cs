@@ -122,7 +122,7 @@ namespace AWS.Web.Repository
 
             newContact["ID"] = Guid.NewGuid();
 
-            Document savedDocument = await awsTable.PutItemAsync(newContact);
+            await awsTable.PutItemAsync(newContact);
             return true;
         }
 
@@ -545,7 +545,7 @@ namespace AWS.Web.Repository
             }
 
             //Check to see if the table is ready for operations
-            var tableReady = await isTableReady(tableName);
+            await isTableReady(tableName);
 
             return result;
         }
@@ -587,7 +587,6 @@ namespace AWS.Web.Repository
             {
                 // A missing table is logged and not rethrown, so the method returns false. Every
                 // other exception is rethrown.
-                bool is400Error = rnfe.StatusCode == System.Net.HttpStatusCode.BadRequest;
                 Console.WriteLine(rnfe.Message);
             }
             catch (Exception sysex)
@@ -611,7 +610,7 @@ namespace AWS.Web.Repository
             result = response.HttpStatusCode == HttpStatusCode.OK;
 
             //Check to see if the table is ready for operations
-            var tableReady = await isTableReady(tableName);
+            await isTableReady(tableName);
 
             return result;
         }
