@@ -1006,11 +1006,6 @@ namespace AWS.Web.Repository
                 }
                 ++callCount;
 
-                // A null response means no call has succeeded yet, and there is nothing to read or
-                // retry.
-                if (response == null)
-                    break;
-
                 var cc = response.ConsumedCapacity;
                 var unp = response.UnprocessedItems;
 
